@@ -186,7 +186,7 @@ namespace SM_MasterServer
 			// requests wait until a socket exists.
 			if (sm_socket == null)
 			{
-				if(GetStatus() == Status.Connecting)
+				if(GetStatus() == Status.Connecting || GetStatus() == Status.Restoring)
 				{
 					sm_lastReconnect += deltaTime;
 					if (sm_lastReconnect >= ReconnectTime) 
@@ -450,7 +450,7 @@ namespace SM_MasterServer
 			}
 
 			// A null socket leaves the status as it is, so Update keeps retrying every
-			// ReconnectTime while Connecting.
+			// ReconnectTime while Connecting or Restoring.
 			sm_socket = Sockets.CreateTCPSocket(IpAddress, Port);
 			if (sm_socket != null)
 			{
@@ -600,7 +600,7 @@ namespace SM_MasterServer
 			// Commands in any other status are dropped, not queued.
 			if (status == Status.Connected)
 			{
-				ClientInfo.Send(CmdDesc.Pack(desc));
+				ClientInfo.Send(CmdDesc.Pack(desc, out int len), len);
 				LogCommands("Command " + desc.Name() + " sended");
 			}
 			else LogCommands("Sending command " + desc.Name() + " rejected. Current status is '" + GetStatus() + "'.");

@@ -17,6 +17,8 @@ namespace SM_NetworkCore
 		public int PlayersLimit { get; set; }
 		public IpAddres IpAddres { get; set; }
 		public int Port { get; set; }
+		public int GameType { get; set; }
+		public int ArenaType { get; set; }
 		
 		/// <summary>
 		/// The type that GetHostInfo creates, so setting a subclass here makes every later

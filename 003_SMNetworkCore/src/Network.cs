@@ -31,17 +31,17 @@ namespace SM_NetworkCore
             var t = target.GetType();
             var fields = t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.NonPublic | BindingFlags.Instance);
 
+            DataAccess access = new DataAccess();
             foreach (var fieldInfo in fields)
             {
-                DataAccess access = new DataAccess();
                 Console.WriteLine(fieldInfo.Name);
                 if (fieldInfo.FieldType == typeof(bool))
                 {
                     Func<bool> getter = MakeGetter<bool>(target, fieldInfo);
                     Action<bool> setter = MakeSetter<bool>(target, fieldInfo);
 
-                    access.Writer = c => c.Write(getter.Invoke()); ;
-                    access.Reader = c => setter.Invoke(c.GetBool());
+                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Reader += c => setter.Invoke(c.GetBool());
                 }
 
                 if (fieldInfo.FieldType == typeof(byte))
@@ -49,8 +49,8 @@ namespace SM_NetworkCore
                     Func<byte> getter = MakeGetter<byte>(target, fieldInfo);
                     Action<byte> setter = MakeSetter<byte>(target, fieldInfo);
 
-                    access.Writer = c => c.Write(getter.Invoke()); ;
-                    access.Reader = c => setter.Invoke(c.GetByte());
+                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Reader += c => setter.Invoke(c.GetByte());
                 }
 
                 if (fieldInfo.FieldType == typeof(int))
@@ -58,8 +58,8 @@ namespace SM_NetworkCore
                     Func<int> getter = MakeGetter<int>(target, fieldInfo);
                     Action<int> setter = MakeSetter<int>(target, fieldInfo);
 
-                    access.Writer = c => c.Write(getter.Invoke()); ;
-                    access.Reader = c => setter.Invoke(c.GetInt());
+                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Reader += c => setter.Invoke(c.GetInt());
                 }
 
                 if (fieldInfo.FieldType == typeof(long))
@@ -67,8 +67,8 @@ namespace SM_NetworkCore
                     Func<long> getter = MakeGetter<long>(target, fieldInfo);
                     Action<long> setter = MakeSetter<long>(target, fieldInfo);
 
-                    access.Writer = c => c.Write(getter.Invoke()); ;
-                    access.Reader = c => setter.Invoke(c.GetLong());
+                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Reader += c => setter.Invoke(c.GetLong());
                 }
 
                 if (fieldInfo.FieldType == typeof(float))
@@ -76,16 +76,16 @@ namespace SM_NetworkCore
                     Func<float> getter = MakeGetter<float>(target, fieldInfo);
                     Action<float> setter = MakeSetter<float>(target, fieldInfo);
 
-                    access.Writer = c => c.Write(getter.Invoke()); ;
-                    access.Reader = c => setter.Invoke(c.GetFloat());
+                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Reader += c => setter.Invoke(c.GetFloat());
                 }
                 if (fieldInfo.FieldType == typeof(string))
                 {
                     Func<string> getter = MakeGetter<string>(target, fieldInfo);
                     Action<string> setter = MakeSetter<string>(target, fieldInfo);
 
-                    access.Writer = c => c.Write(getter.Invoke()); ;
-                    access.Reader = c => setter.Invoke(c.GetString());
+                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Reader += c => setter.Invoke(c.GetString());
                 }
 
                 if (fieldInfo.FieldType == typeof(Quaternion))
@@ -93,8 +93,8 @@ namespace SM_NetworkCore
                     Func<Quaternion> getter = MakeGetter<Quaternion>(target, fieldInfo);
                     Action<Quaternion> setter = MakeSetter<Quaternion>(target, fieldInfo);
 
-                    access.Writer = c => c.Write(getter.Invoke()); ;
-                    access.Reader = c => setter.Invoke(c.GetQuaternion());
+                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Reader += c => setter.Invoke(c.GetQuaternion());
                 }
 
                 if (fieldInfo.IsDefined(typeof(AllowAccessAttribute), false))
@@ -104,7 +104,7 @@ namespace SM_NetworkCore
                 }
             }
 
-            return null;
+            return access;
         }
 
         public static Action<DataWriter> CreateWriter(CmdDesc desc, PropertyInfo prop)

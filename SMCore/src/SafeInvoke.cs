@@ -1,0 +1,34 @@
+using System;
+
+namespace SM_Core
+{
+	/// <summary>
+	/// Invokes an event field only when it has subscribers.
+	/// </summary>
+	public static class SafeInvokeExt
+	{
+		public static void SafeInvoke(this Action action)
+		{
+			if(action != null)
+			{
+				action();
+			}
+		}
+
+		public static void SafeInvoke<T>(this Action<T> action, T arg)
+		{
+			if(action != null)
+			{
+				action(arg);
+			}
+		}
+
+		public static void SafeInvoke<T1, T2>(this Action<T1, T2> action, T1 arg1, T2 arg2)
+		{
+			if(action != null)
+			{
+				action(arg1, arg2);
+			}
+		}
+	}
+}
