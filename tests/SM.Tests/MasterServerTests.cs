@@ -91,16 +91,57 @@ namespace SM.Tests
 			}
 		}
 
-		private void OnStarted() { m_events.Enqueue("started"); }
-		private void OnRestored() { m_events.Enqueue("restored"); }
-		private void OnStopped() { m_events.Enqueue("stopped"); }
-		private void OnLost() { m_events.Enqueue("lost"); }
-		private void OnOldVersion() { m_events.Enqueue("old version"); }
-		private void OnRegistered(string url) { m_events.Enqueue("registered " + url); }
-		private void OnRejected() { m_events.Enqueue("rejected"); }
-		private void OnGameFound(HostInfo host) { m_found = host; m_events.Enqueue("found"); }
-		private void OnGameNotFound() { m_events.Enqueue("not found"); }
-		private void OnHostsFound(List<IpAddres> hosts) { m_hostsFound = hosts; m_events.Enqueue("hosts found"); }
+		private void OnStarted()
+		{
+			m_events.Enqueue("started");
+		}
+
+		private void OnRestored()
+		{
+			m_events.Enqueue("restored");
+		}
+
+		private void OnStopped()
+		{
+			m_events.Enqueue("stopped");
+		}
+
+		private void OnLost()
+		{
+			m_events.Enqueue("lost");
+		}
+
+		private void OnOldVersion()
+		{
+			m_events.Enqueue("old version");
+		}
+
+		private void OnRegistered(string url)
+		{
+			m_events.Enqueue("registered " + url);
+		}
+
+		private void OnRejected()
+		{
+			m_events.Enqueue("rejected");
+		}
+
+		private void OnGameFound(HostInfo host)
+		{
+			m_found = host;
+			m_events.Enqueue("found");
+		}
+
+		private void OnGameNotFound()
+		{
+			m_events.Enqueue("not found");
+		}
+
+		private void OnHostsFound(List<IpAddres> hosts)
+		{
+			m_hostsFound = hosts;
+			m_events.Enqueue("hosts found");
+		}
 
 		private bool Until(Func<bool> done)
 		{

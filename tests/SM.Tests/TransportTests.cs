@@ -99,16 +99,24 @@ namespace SM.Tests
 		}
 
 		[Fact]
-		public void SendAllClientsReachesEveryClient()
+		public void HostSendsToAClientInfoAListAndAll()
 		{
 			int port = NetUtils.GetFreePort();
 			var host = StartHost(port, false);
+			ClientInfo firstInfo = null;
+			host.EventPlayerConnected += client => firstInfo = firstInfo ?? client;
 			var first = Connect(host, port, false);
 			var second = Connect(host, port, false);
 
+			host.Send(Cmd("info", 1), firstInfo);
+			host.Send(Cmd("list", 2), new List<int> { m_connected.Last(), host.LocalId });
 			host.SendAllClients(Cmd("all", 3));
 
 			Assert.True(Wait.Until(() => Executed("all", 3, first.LocalId) && Executed("all", 3, second.LocalId), host, first, second));
+			Assert.True(Executed("info", 1, first.LocalId));
+			Assert.True(Executed("list", 2, second.LocalId));
+			Assert.True(Executed("list", 2, host.LocalId));
+			Assert.False(Executed("list", 2, first.LocalId));
 		}
 
 		[Fact]
