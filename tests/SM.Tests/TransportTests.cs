@@ -54,7 +54,7 @@ namespace SM.Tests
 			return host;
 		}
 
-		private SocketNetworkConnection Connect(SocketNetworkConnection host, int port, bool multithreaded, TestAdapter adapter = null)
+		private SocketNetworkConnection Connect(int port, bool multithreaded, TestAdapter adapter = null)
 		{
 			var client = Create(adapter ?? new TestAdapter());
 			bool connected = false;
@@ -85,7 +85,7 @@ namespace SM.Tests
 		{
 			int port = NetUtils.GetFreePort();
 			var host = StartHost(port, multithreaded);
-			var client = Connect(host, port, multithreaded);
+			var client = Connect(port, multithreaded);
 			int playerId = m_connected.Last();
 
 			// Two commands sent back to back arrive as two.
@@ -105,8 +105,8 @@ namespace SM.Tests
 			var host = StartHost(port, false);
 			ClientInfo firstInfo = null;
 			host.EventPlayerConnected += client => firstInfo = firstInfo ?? client;
-			var first = Connect(host, port, false);
-			var second = Connect(host, port, false);
+			var first = Connect(port, false);
+			var second = Connect(port, false);
 
 			host.Send(Cmd("info", 1), firstInfo);
 			host.Send(Cmd("list", 2), new List<int> { m_connected.Last(), host.LocalId });
@@ -124,7 +124,7 @@ namespace SM.Tests
 		{
 			int port = NetUtils.GetFreePort();
 			var host = StartHost(port, false);
-			var client = Connect(host, port, false);
+			var client = Connect(port, false);
 			bool disconnected = false;
 			client.EventDisconnectedFromServer += () => disconnected = true;
 			int playerId = m_connected.Last();
@@ -145,7 +145,7 @@ namespace SM.Tests
 			m_sockets.Add(silent);
 			Assert.True(Wait.Until(() => m_connected.Count == 1, host));
 			int silentId = m_connected.Last();
-			Connect(host, port, false, new TestAdapter { MaxDelay = 1, TimeToPing = 0.2f });
+			Connect(port, false, new TestAdapter { MaxDelay = 1, TimeToPing = 0.2f });
 			int pingedId = m_connected.Last();
 
 			Assert.True(Wait.Until(() => m_disconnected.Contains(silentId), m_connections.ToArray()));
@@ -195,7 +195,7 @@ namespace SM.Tests
 			StartHost(port, false);
 			Assert.Throws<HostErrorExeption>(() => Create(new TestAdapter()).StartHost(new HostInfo { Port = port }, false));
 
-			var joined = Connect(m_connections[1], port, false);
+			var joined = Connect(port, false);
 			Assert.Throws<HostErrorExeption>(() => joined.StartHost(new HostInfo { Port = NetUtils.GetFreePort() }, false));
 		}
 
