@@ -44,10 +44,9 @@ namespace SM_NetworkCore
 
         public override StringBuilder ToString(StringBuilder sb)
         {
-            // AppendLine is called before the value, so each value lands at the start of the next
-            // line.
-            sb.AppendLine("Host time = ").Append(HostTime);
-            sb.AppendLine("Client time = ").Append(ClientTime);
+            // One line for each value, as label and value.
+            sb.Append("Host time = ").Append(HostTime).AppendLine();
+            sb.Append("Client time = ").Append(ClientTime).AppendLine();
             return sb;
         }
     }

@@ -206,13 +206,13 @@ namespace SM_NetworkCore
         public Single GetPlayerDelayIn(Int32 playerId)
         {
             var delay = GetPlayerDelay(playerId);
-            // The server id falls through even when no entry exists, and delay is then null.
+            // An unknown id gives -1. The server id has no entry on the host, whose own delay is 0.
             if(delay == null &&
                 playerId != m_connection.ServerId)
             {
                 return -1;
             }
-            return delay.m_in;
+            return delay == null ? 0 : delay.m_in;
         }
 
         public Single GetPlayerDelayOut(Int32 playerId)
@@ -223,7 +223,7 @@ namespace SM_NetworkCore
             {
                 return -1;
             }
-            return delay.m_out;
+            return delay == null ? 0 : delay.m_out;
         }
 
         /// <summary>

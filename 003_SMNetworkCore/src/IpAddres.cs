@@ -92,9 +92,9 @@ namespace SM_NetworkCore
 			if(m_sip == null)
 				Init();
 
-			// Compares the dotted string to obj, so it is true for a matching string and false
-			// when obj is another IpAddres.
-			return m_sip.Equals(obj);
+			// Compares the dotted string to obj, or to obj's dotted string when obj is another
+			// IpAddres, so it is true for a matching string or address.
+			return m_sip.Equals(obj is IpAddres ? obj.ToString() : obj);
 		}
 
 		public override int GetHashCode()

@@ -11,7 +11,7 @@ namespace SM_NetworkCore
 
 		public override bool Equals(IpAddres ip1, IpAddres ip2)
 		{
-			// Goes through the string form because IpAddres.Equals only matches strings.
+			// Goes through the string form, which IpAddres.Equals matches too.
 			if(ip1.Equals(ip2.ToString()))
 			{
 				return true;

@@ -39,9 +39,8 @@ namespace SM_NetworkCore
 
 		public static IPAddress GetDefaultGateway()
 		{
-			// Uses only the first interface the OS lists, which is not always the active one; the
-			// result is null when there is none or it has no gateway.
-			NetworkInterface card = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault();
+			// The first active interface that has a gateway; the result is null when there is none.
+			NetworkInterface card = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(c => c.OperationalStatus == OperationalStatus.Up && c.GetIPProperties().GatewayAddresses.Count > 0);
 			if(card == null)
 				return null;
 
@@ -72,7 +71,7 @@ namespace SM_NetworkCore
 			int lastPort = first;
 			while(lastPort <= last)
 			{
-				Socket sock;
+				Socket sock = null;
 				try
 				{
 					sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -82,6 +81,8 @@ namespace SM_NetworkCore
 				}
 				catch
 				{
+					if(sock != null)
+						sock.Close();
 				}
 				lastPort++;
 			}
@@ -96,10 +97,10 @@ namespace SM_NetworkCore
 		/// </summary>
 		public static bool Is64BitPlatform()
 		{
-			// This variable is set only for a 32-bit process running on 64-bit Windows, so a
-			// native 64-bit process returns false.
+			// A 64-bit process is on a 64-bit OS. The variable is set only for a 32-bit process
+			// running on 64-bit Windows.
 			string wow64 = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432");
-			return !string.IsNullOrEmpty(wow64) && wow64.Substring(0, 3) != "x86";
+			return IntPtr.Size == 8 || (!string.IsNullOrEmpty(wow64) && wow64.Substring(0, 3) != "x86");
 		}
 	}
 }

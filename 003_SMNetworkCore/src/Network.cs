@@ -185,7 +185,6 @@ namespace SM_NetworkCore
             if (prop.PropertyType == typeof(int))
             {
                 var func = MakeSetter<int>(desc, prop);
-                func.Invoke(30); 
                 return c => func.Invoke(c.GetInt());
             }
 

@@ -59,10 +59,10 @@ namespace SM_NetworkCore
 				++traffic.m_sendedCount;
 				traffic.m_sendedBytes += byteCount;
 				traffic.m_updateTime = DateTime.Now;
+
+				++m_packetsSended;
+				m_bytesSended += byteCount;
 			}
-			
-			++m_packetsSended;
-			m_bytesSended += byteCount;
 		}
 
 		public void PacketReceived(Type cmdType, int byteCount){
@@ -82,10 +82,10 @@ namespace SM_NetworkCore
 				++traffic.m_receivedCount;
 				traffic.m_receivedBytes += byteCount;
 				traffic.m_updateTime = DateTime.Now;
+
+				++m_packetsRecieved;
+				m_bytesRecieved += byteCount;
 			}
-			
-			++m_packetsRecieved;
-			m_bytesRecieved += byteCount;
 		}
 		
 		public string GetSendedInfo()

@@ -159,7 +159,8 @@ namespace SM_NetworkCore
 
         /// <summary>
         /// Starts hosting and throws HostErrorExeption if already a client. A SocketException from
-        /// creating the Server is rethrown as HostErrorExeption with the same message.
+        /// creating the Server is rethrown as HostErrorExeption with the same message, and leaves
+        /// mode and state at None.
         /// </summary>
         public override void StartHost(HostInfo host, bool multithreaded)
         {
@@ -178,8 +179,6 @@ namespace SM_NetworkCore
 
                 State               = NetworkState.ServerActive;
 
-                EventServerInitialized.SafeInvoke();
-
                 try
                 {
                     m_server                    = new Server(m_hostInfo.Port, DelayController);
@@ -189,8 +188,12 @@ namespace SM_NetworkCore
                 }
                 catch (SocketException e)
                 {
+                    m_connectionType    = ConnectionType.None;
+                    State               = NetworkState.None;
                     throw new HostErrorExeption(HostError.NetworkConnectionError, e.Message);
                 }
+
+                EventServerInitialized.SafeInvoke();
             }
             else
             {
@@ -232,23 +235,14 @@ namespace SM_NetworkCore
                         var connectResult = client.BeginConnect(tcpIp, port, OnAsyncConnected, client);
 
                         // Waits at most 5000 ms for the connect; the result itself is handled in
-                        // OnAsyncConnected.
+                        // OnAsyncConnected. Closing the socket aborts a pending attempt, and
+                        // OnAsyncConnected then reports the failure.
                         int timeoutInMs = (int)(5 * 1000f);
                         connectResult.AsyncWaitHandle.WaitOne(timeoutInMs);
                         
                         if (!connectResult.IsCompleted)
                         {
-                            try
-                            {
-                                client.EndConnect(connectResult);
-                            }
-                            catch (Exception)
-                            {
-
-                            }
-
-                            EventFailedToConnect.SafeInvoke();
-
+                            client.Close();
                         }
                         
                         connectResult = null;
@@ -375,7 +369,7 @@ namespace SM_NetworkCore
                 
                 MPLogger.LogCmdSended(cmd, CmdSendMode.Server);
                 
-                cmd.ReturnToPool();
+                ReturnToPool(cmd);
             }
 
         }
@@ -427,7 +421,7 @@ namespace SM_NetworkCore
 
             MPLogger.LogCmdSended(cmd, clientId);
             
-            cmd.ReturnToPool();
+            ReturnToPool(cmd);
         }
 
         /// <summary>
@@ -453,27 +447,26 @@ namespace SM_NetworkCore
                 
                 clientInfo.Send(data, packetSize);
 
+                if (m_multithreaded)
+                    EventCmdSended.SafeInvoke(cmd, clientInfo.ID);
+                else
+                {
+                    lock (m_actionsQueue)
+                        m_actionsQueue.Enqueue(() =>
+                                               {
+                                                   EventCmdSended.SafeInvoke(cmd, clientInfo.ID);
+                                               }
+                        );
+                }
+
+                MPLogger.LogCmdSended(cmd, clientInfo.ID);
             }
             else
             {
                 Logger.LogError("ClientInfo for '" + clientInfo.ID + "' not found");
             }
-
-            if (m_multithreaded)
-                EventCmdSended.SafeInvoke(cmd, clientInfo.ID);
-            else
-            {
-                lock (m_actionsQueue)
-                    m_actionsQueue.Enqueue(() =>
-                                           {
-                                               EventCmdSended.SafeInvoke(cmd, clientInfo.ID);
-                                           }
-                    );
-            }
-
-            MPLogger.LogCmdSended(cmd, clientInfo.ID);
             
-            cmd.ReturnToPool();
+            ReturnToPool(cmd);
         }
 
         /// <summary>
@@ -540,7 +533,7 @@ namespace SM_NetworkCore
             
             MPLogger.LogCmdSended(cmd, CmdSendMode.Others);
             
-            cmd.ReturnToPool();
+            ReturnToPool(cmd);
         }
       
 
@@ -595,7 +588,22 @@ namespace SM_NetworkCore
             
             MPLogger.LogCmdSended(cmd, CmdSendMode.All);
             
-            cmd.ReturnToPool();
+            ReturnToPool(cmd);
+        }
+
+        /// <summary>
+        /// In single-threaded mode the sent events of cmd wait for the next Tick, so cmd goes back
+        /// to its pool after them.
+        /// </summary>
+        private void ReturnToPool(CmdDesc cmd)
+        {
+            if (m_multithreaded)
+                cmd.ReturnToPool();
+            else
+            {
+                lock (m_actionsQueue)
+                    m_actionsQueue.Enqueue(() => { cmd.ReturnToPool(); });
+            }
         }
 
         #endregion
@@ -705,6 +713,7 @@ namespace SM_NetworkCore
             else
             {
                 Logger.LogError("Connection with remote node is failed. ");
+                socket.Close();
 
                 if (m_multithreaded)
                     EventFailedToConnect.SafeInvoke();
@@ -830,7 +839,7 @@ namespace SM_NetworkCore
                 desc.From = fromId;
 
                 // Only commands from other nodes count as traffic; local loopback is not recorded.
-                if (desc.From != LocalId)
+                if (from != null)
                 {
                     NetworkTraffic.PacketReceived(desc.GetType(), readedBytes);
                 }

@@ -112,6 +112,9 @@ namespace SM.Tests
 			string[] props = { "Number", "Label", "Player" };
 			string[] fields = { "Speed", "Owner", "Players" };
 
+			DataCollector.CreateReader(to, type.GetProperty("Number"));
+			Assert.Equal(0, to.Number);
+
 			var writer = new DataWriter();
 			foreach(string name in props)
 			{
@@ -261,6 +264,7 @@ namespace SM.Tests
 			Assert.False(comparer.Equals(read, IpAddres.Localhost));
 			var set = new HashSet<IpAddres>(comparer) { read, IpAddres.Parse("1.2.3.4") };
 			Assert.Single(set);
+			Assert.Contains(IpAddres.Parse("1.2.3.4"), new HashSet<IpAddres> { read });
 		}
 
 		[Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -87,11 +88,19 @@ namespace SM.Tests
 			var host = StartHost(port, multithreaded);
 			var client = Connect(port, multithreaded);
 			int playerId = m_connected.Last();
+			var sent = new ConcurrentQueue<int>();
+			client.EventCmdSended += (desc, to) => { if(desc is CmdTestDesc) { sent.Enqueue(((CmdTestDesc)desc).Value); } };
 
-			// Two commands sent back to back arrive as two.
+			// Two commands sent back to back arrive as two. The descs that the game takes between
+			// them are never the one just sent, whose sent event may still wait for Tick.
 			client.Send(Cmd("up", 7));
+			for(CmdTestDesc taken = CmdDesc.Get<CmdTestDesc>(); taken.Text != null; taken = CmdDesc.Get<CmdTestDesc>())
+			{
+				taken.Value = -1;
+			}
 			client.Send(Cmd("up", 9));
 			Assert.True(Wait.Until(() => Executed("up", 7, playerId) && Executed("up", 9, playerId), host, client));
+			Assert.Equal(new[] { 7, 9 }, sent.ToArray());
 
 			host.Send(Cmd("down", 8), playerId);
 			Assert.True(Wait.Until(() => Executed("down", 8, client.LocalId), host, client));
@@ -177,6 +186,8 @@ namespace SM.Tests
 			Assert.Empty(m_disconnected);
 
 			host.DelayController.ResetPlayerWaitLong(silentId);
+			Assert.Equal(0, host.DelayController.GetPlayerDelayIn(host.ServerId));
+			Assert.Equal(0, host.DelayController.GetPlayerDelayOut(host.ServerId));
 			host.Tick(1.5f);
 			Assert.True(Wait.Until(() => m_disconnected.Contains(silentId), () => host.Tick(0)));
 		}
@@ -193,10 +204,35 @@ namespace SM.Tests
 			Assert.Equal(NetworkState.None, client.State);
 
 			StartHost(port, false);
-			Assert.Throws<HostErrorExeption>(() => Create(new TestAdapter()).StartHost(new HostInfo { Port = port }, false));
+			var second = Create(new TestAdapter());
+			bool initialized = false;
+			second.EventServerInitialized += () => initialized = true;
+			Assert.Throws<HostErrorExeption>(() => second.StartHost(new HostInfo { Port = port }, false));
+			Assert.False(initialized || second.IsServer());
 
 			var joined = Connect(port, false);
 			Assert.Throws<HostErrorExeption>(() => joined.StartHost(new HostInfo { Port = NetUtils.GetFreePort() }, false));
+
+			// A host whose backlog is full never answers, so the connect is given up after its
+			// timeout, and failure is reported once.
+			var full = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			m_sockets.Add(full);
+			full.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+			full.Listen(0);
+			m_sockets.Add(Sockets.CreateTCPSocket("127.0.0.1", full.LocalEndPoint.Port()));
+			var late = Create(new TestAdapter());
+			int failures = 0;
+			late.EventFailedToConnect += () => failures++;
+			var watch = Stopwatch.StartNew();
+			late.Connect("127.0.0.1", full.LocalEndPoint.Port(), false);
+			Assert.InRange(watch.ElapsedMilliseconds, 0, 10000);
+			Assert.True(Wait.Until(() => failures > 0 && late.State == NetworkState.None, late));
+			for(int i = 0; i < 10; i++)
+			{
+				late.Tick(0.02f);
+				Thread.Sleep(5);
+			}
+			Assert.Equal(1, failures);
 		}
 
 		[Fact]
