@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Net.Sockets;
@@ -40,9 +41,10 @@ namespace SM_MasterServer
 
 		/// <summary>
 		/// Events raised by network callbacks wait here and are drained at the start of Update, so
-		/// subscribers never run inside a receive callback.
+		/// subscribers never run inside a receive callback. The callbacks enqueue on the socket's
+		/// thread while Update dequeues on the game's, so the queue is a concurrent one.
 		/// </summary>
-		private static Queue<Action> sm_shouldCalled = null;
+		private static ConcurrentQueue<Action> sm_shouldCalled = null;
 
         /// <summary>
         /// Requests made while connecting or restoring are kept here and replayed once the server
@@ -149,7 +151,7 @@ namespace SM_MasterServer
 			Logger.AddDebugLayer("MS.Error");
 
 			sm_hostList = new List<HostInfo>();
-			sm_shouldCalled = new Queue<Action>();
+			sm_shouldCalled = new ConcurrentQueue<Action>();
 
 			SetStatus(Status.None);
 
@@ -182,8 +184,18 @@ namespace SM_MasterServer
 
 		public static void Update(float deltaTime)
 		{
-			// While not connected, only the reconnect timer advances; queued events and periodic
-			// requests wait until a socket exists.
+			// Entries may be null (an event with no subscribers was queued), so each one is
+			// checked before it is called. Queued events are raised with or without a socket, so
+			// a stop or a lost connection is heard at once.
+			Action action;
+			while (sm_shouldCalled.TryDequeue(out action))
+			{
+				if (action != null)
+					action();
+			}
+
+			// While not connected, only the reconnect timer advances; periodic requests wait until
+			// a socket exists.
 			if (sm_socket == null)
 			{
 				if(GetStatus() == Status.Connecting || GetStatus() == Status.Restoring)
@@ -200,15 +212,6 @@ namespace SM_MasterServer
 				}
 
 				return;
-			}
-
-			// Entries may be null (an event with no subscribers was queued), so each one is
-			// checked before it is called.
-			while (sm_shouldCalled.Count > 0)
-			{
-				var action = sm_shouldCalled.Dequeue();
-				if (action != null)
-					action();
 			}
 
 			// Both timers keep growing while idle, so the first due request goes out at once when
@@ -253,8 +256,7 @@ namespace SM_MasterServer
 			StopRequiringHostList();
 			sm_currentlyHost = false;
 
-			// Queued rather than invoked, so listeners hear of the stop on the next Update that
-			// has a socket.
+			// Queued rather than invoked, so listeners hear of the stop on the next Update.
 			sm_shouldCalled.Enqueue(sm_eventClientStopped);
 		}
 
@@ -413,8 +415,9 @@ namespace SM_MasterServer
 		{
 			LogGeneral("PollHostList");
 			// A copy is returned, so callers can keep it after the next list replaces the
-			// contents.
-			return sm_hostList.ToArray();
+			// contents. The list is locked, since answers replace it on the socket's thread.
+			lock (sm_hostList)
+				return sm_hostList.ToArray();
 		}
 
 		/// <summary>
@@ -531,7 +534,8 @@ namespace SM_MasterServer
 			if (clientInfo != ClientInfo)
 				return;
 
-			sm_hostList.Clear();
+			lock (sm_hostList)
+				sm_hostList.Clear();
 
 			switch (GetStatus())
 			{
@@ -539,12 +543,12 @@ namespace SM_MasterServer
 					{
 						LogConnection("Connection lost. Trying to restore.\nReason: [" + clientInfo.CloseReason + "]");
 
-						// Restart comes before Restoring is set; if it connects at once, the
-						// status is still Connected when the server's greeting arrives.
-						Restart();
+						// Restoring is set and the loss queued before Restart, so a greeting that
+						// arrives at once on the new socket is taken as the restore.
 						SetStatus(Status.Restoring);
 
 						sm_shouldCalled.Enqueue(sm_eventConnectionLost);
+						Restart();
 					}
 					break;
 				// Restart re-creates the socket at once; if that fails, Update retries on its
@@ -608,13 +612,15 @@ namespace SM_MasterServer
 
 		internal static void OnHostListReceived(List<HostInfo> hostList)
 		{
-			sm_hostList.Clear();
+			lock (sm_hostList)
+				sm_hostList.Clear();
 			if (hostList.Count > 0)
 			{
 				LogGeneral("Host list received. Count=" + hostList.Count + ";\n " +
 					hostList.Aggregate<HostInfo, String>("", (current, hostData) => current + string.Format("  [{0}:{1}]\n", hostData.HostName, hostData.GameType)));
 				
-				sm_hostList.AddRange(hostList);
+				lock (sm_hostList)
+					sm_hostList.AddRange(hostList);
 
 			} else LogGeneral("HostList Received. No host found.");
 		}
@@ -648,7 +654,8 @@ namespace SM_MasterServer
 				sm_socket = null;
 			}
 
-			sm_hostList.Clear();
+			lock (sm_hostList)
+				sm_hostList.Clear();
 			// Pending register and find requests are discarded with the connection, so a Stop or
 			// Restart cancels them.
 			sm_shouldRegisterHost = null;

@@ -234,9 +234,8 @@ namespace SM.Tests
 			MasterServerClient.Stop();
 			Assert.Equal(MasterServerClient.Status.None, MasterServerClient.ClientStatus);
 
-			// The stop is queued, and listeners hear of it on the next Update that has a socket.
-			MasterServerClient.Start(m_adapter);
-			Assert.True(UntilEvent("stopped"));
+			MasterServerClient.Update(0.05f);
+			Assert.Contains("stopped", m_events);
 		}
 
 		[Fact]
