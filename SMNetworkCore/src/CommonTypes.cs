@@ -1,5 +1,4 @@
 using SM_Core;
-using Logger = SM_Core.Logger;
 
 namespace SM_NetworkCore
 {
