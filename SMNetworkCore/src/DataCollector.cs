@@ -24,7 +24,7 @@ namespace SM_NetworkCore
             public Action<DataReader> Reader { get; set; }
         }
 
-        static Dictionary<Type, DataAccess> sm_typeDataCash = new Dictionary<Type, DataAccess>();
+        static Dictionary<Type, DataAccess> sm_typeDataCache = new Dictionary<Type, DataAccess>();
 
         public static DataAccess GetAccessFor(object target)
         {
@@ -40,7 +40,7 @@ namespace SM_NetworkCore
                     Func<bool> getter = MakeGetter<bool>(target, fieldInfo);
                     Action<bool> setter = MakeSetter<bool>(target, fieldInfo);
 
-                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Writer += c => c.Write(getter.Invoke());
                     access.Reader += c => setter.Invoke(c.GetBool());
                 }
 
@@ -49,7 +49,7 @@ namespace SM_NetworkCore
                     Func<byte> getter = MakeGetter<byte>(target, fieldInfo);
                     Action<byte> setter = MakeSetter<byte>(target, fieldInfo);
 
-                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Writer += c => c.Write(getter.Invoke());
                     access.Reader += c => setter.Invoke(c.GetByte());
                 }
 
@@ -58,7 +58,7 @@ namespace SM_NetworkCore
                     Func<int> getter = MakeGetter<int>(target, fieldInfo);
                     Action<int> setter = MakeSetter<int>(target, fieldInfo);
 
-                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Writer += c => c.Write(getter.Invoke());
                     access.Reader += c => setter.Invoke(c.GetInt());
                 }
 
@@ -67,7 +67,7 @@ namespace SM_NetworkCore
                     Func<long> getter = MakeGetter<long>(target, fieldInfo);
                     Action<long> setter = MakeSetter<long>(target, fieldInfo);
 
-                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Writer += c => c.Write(getter.Invoke());
                     access.Reader += c => setter.Invoke(c.GetLong());
                 }
 
@@ -76,7 +76,7 @@ namespace SM_NetworkCore
                     Func<float> getter = MakeGetter<float>(target, fieldInfo);
                     Action<float> setter = MakeSetter<float>(target, fieldInfo);
 
-                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Writer += c => c.Write(getter.Invoke());
                     access.Reader += c => setter.Invoke(c.GetFloat());
                 }
                 if (fieldInfo.FieldType == typeof(string))
@@ -84,7 +84,7 @@ namespace SM_NetworkCore
                     Func<string> getter = MakeGetter<string>(target, fieldInfo);
                     Action<string> setter = MakeSetter<string>(target, fieldInfo);
 
-                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Writer += c => c.Write(getter.Invoke());
                     access.Reader += c => setter.Invoke(c.GetString());
                 }
 
@@ -93,7 +93,7 @@ namespace SM_NetworkCore
                     Func<Quaternion> getter = MakeGetter<Quaternion>(target, fieldInfo);
                     Action<Quaternion> setter = MakeSetter<Quaternion>(target, fieldInfo);
 
-                    access.Writer += c => c.Write(getter.Invoke()); ;
+                    access.Writer += c => c.Write(getter.Invoke());
                     access.Reader += c => setter.Invoke(c.GetQuaternion());
                 }
 
@@ -224,21 +224,21 @@ namespace SM_NetworkCore
             return null;
         }
 
-        static Func<T> MakeGetter<T>(object target, PropertyInfo field)
+        static Func<T> MakeGetter<T>(object target, PropertyInfo prop)
         {
             var method = typeof(DataCollector).GetMethod("CreatePropertyGetter", BindingFlags.Static | BindingFlags.NonPublic);
             var generic = method.MakeGenericMethod(target.GetType(), typeof(T));
-            var func = generic.Invoke(null, new object[] { target, field });
+            var func = generic.Invoke(null, new object[] { target, prop });
 
             return (Func<T>)func;
         }
 
-        static Action<T> MakeSetter<T>(object target, PropertyInfo field)
+        static Action<T> MakeSetter<T>(object target, PropertyInfo prop)
         {
 
             var method = typeof(DataCollector).GetMethod("CreatePropertySetter", BindingFlags.Static | BindingFlags.NonPublic);
             var generic = method.MakeGenericMethod(target.GetType(), typeof(T));
-            var func = generic.Invoke(null, new object[] { target, field });
+            var func = generic.Invoke(null, new object[] { target, prop });
 
             return (Action<T>)func;
         }
@@ -277,7 +277,7 @@ namespace SM_NetworkCore
             }
 
             var args = new Type[] { typeof(S) };
-            var getter = new DynamicMethod("__set" + propInfo.Name + "_", typeof(T), args, typeof(S));
+            var getter = new DynamicMethod("__get" + propInfo.Name + "_", typeof(T), args, typeof(S));
             ILGenerator gen = getter.GetILGenerator();
             gen.Emit(OpCodes.Ldarg_0);
             gen.EmitCall(OpCodes.Callvirt, getMethod, null);
@@ -600,8 +600,7 @@ namespace SM_NetworkCore
                     gen.Emit(OpCodes.Box, field.FieldType);
             }
             gen.Emit(OpCodes.Ret);
-            var getter2 = (Func<S, T>)getter.CreateDelegate(typeof(Func<S, T>));
-            return getter2;
+            return (Func<S, T>)getter.CreateDelegate(typeof(Func<S, T>));
         }
 
         static Action<S, T> CreateFieldSetterNew<S, T>(FieldInfo field)
@@ -624,8 +623,7 @@ namespace SM_NetworkCore
 
             gen.Emit(OpCodes.Stfld, field);
             gen.Emit(OpCodes.Ret);
-            var setter2 = (Action<S, T>)setter.CreateDelegate(typeof(Action<S, T>));
-            return setter2;
+            return (Action<S, T>)setter.CreateDelegate(typeof(Action<S, T>));
         }
     }
 
