@@ -218,12 +218,12 @@ namespace SM_NetworkCore
                 State = NetworkState.ClientConnectingToHost;
 
                 var ips       = Dns.GetHostEntry(ip).AddressList;
-                bool CanReturn = false;
+                bool ipv4Found = false;
                 foreach (var tcpIp in ips)
                 {
                     if (tcpIp.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        CanReturn  = true;
+                        ipv4Found  = true;
 
                         var client = new Socket(
                             AddressFamily.InterNetwork,
@@ -237,7 +237,7 @@ namespace SM_NetworkCore
                         // Waits at most 5000 ms for the connect; the result itself is handled in
                         // OnAsyncConnected. Closing the socket aborts a pending attempt, and
                         // OnAsyncConnected then reports the failure.
-                        int timeoutInMs = (int)(5 * 1000f);
+                        int timeoutInMs = 5 * 1000;
                         connectResult.AsyncWaitHandle.WaitOne(timeoutInMs);
                         
                         if (!connectResult.IsCompleted)
@@ -245,14 +245,12 @@ namespace SM_NetworkCore
                             client.Close();
                         }
                         
-                        connectResult = null;
-
                         // Only the first IPv4 address is tried, even if that attempt times out.
                         break;
                     }
                 }
 
-                if (!CanReturn)
+                if (!ipv4Found)
                 {
                     throw new ConnectionException("Not found IPv4 address for " + ip);
                 }
@@ -487,40 +485,35 @@ namespace SM_NetworkCore
             
             byte[] data = PackData(cmd, out packetSize);
             
-            using (List<int>.Enumerator enumerator = clientsId.GetEnumerator())
+            foreach (int clientId in clientsId)
             {
-                while (enumerator.MoveNext())
+                if (clientId == LocalId)
                 {
-                    int clientId = enumerator.Current;
+                    ProcessCommand(null, data, packetSize);
+                }
+                else if (m_server.ContainsClient(clientId))
+                {
+                    ClientInfo client = m_server[clientId];
 
-                    if (clientId == LocalId)
-                    {
-                        ProcessCommand(null, data, packetSize);
-                    }
-                    else if (m_server.ContainsClient(clientId))
-                    {
-                        ClientInfo client = m_server[clientId];
+                    client.Send(data, packetSize);
+                    
+                    dataSended = true;
+                }
+                else
+                {
+                    Logger.LogError("ClientInfo for '" + clientId + "' not found");
+                }
 
-                        client.Send(data, packetSize);
-                        
-                        dataSended = true;
-                    }
-                    else
-                    {
-                        Logger.LogError("ClientInfo for '" + clientId + "' not found");
-                    }
-
-                    if (m_multithreaded)
-                        EventCmdSended.SafeInvoke(cmd, clientId);
-                    else
-                    {
-                        lock (m_actionsQueue)
-                            m_actionsQueue.Enqueue(() =>
-                                                   {
-                                                       EventCmdSended.SafeInvoke(cmd, clientId);
-                                                   }
-                            );
-                    }
+                if (m_multithreaded)
+                    EventCmdSended.SafeInvoke(cmd, clientId);
+                else
+                {
+                    lock (m_actionsQueue)
+                        m_actionsQueue.Enqueue(() =>
+                                               {
+                                                   EventCmdSended.SafeInvoke(cmd, clientId);
+                                               }
+                        );
                 }
             }
 
@@ -555,27 +548,22 @@ namespace SM_NetworkCore
 
             bool dataSended = false;
 
-            using (List<ClientInfo>.Enumerator enumerator = m_server.Clients.GetEnumerator())
+            foreach (ClientInfo client in m_server.Clients)
             {
-                while (enumerator.MoveNext())
+                client.Send(data, packetSize);
+                
+                dataSended = true;
+                
+                if (m_multithreaded)
+                    EventCmdSended.SafeInvoke(cmd, client.ID);
+                else
                 {
-                    ClientInfo client = enumerator.Current;
-
-                    client.Send(data, packetSize);
-                    
-                    dataSended = true;
-                    
-                    if (m_multithreaded)
-                        EventCmdSended.SafeInvoke(cmd, client.ID);
-                    else
-                    {
-                        lock (m_actionsQueue)
-                            m_actionsQueue.Enqueue(() =>
-                                                   {
-                                                       EventCmdSended.SafeInvoke(cmd, client.ID);
-                                                   }
-                            );
-                    }
+                    lock (m_actionsQueue)
+                        m_actionsQueue.Enqueue(() =>
+                                               {
+                                                   EventCmdSended.SafeInvoke(cmd, client.ID);
+                                               }
+                        );
                 }
             }
 
@@ -671,7 +659,7 @@ namespace SM_NetworkCore
                 successConnected = false;
             }
 
-            if (socket != null && (successConnected != false && socket.Connected))
+            if (socket != null && (successConnected && socket.Connected))
             {
                 ServerId = m_defaultServerId;
                 
@@ -731,8 +719,6 @@ namespace SM_NetworkCore
                 m_connectionType    = ConnectionType.None;
 
             }
-            
-            ar = null;
         }
 
 
@@ -786,12 +772,12 @@ namespace SM_NetworkCore
 
         /// <summary>
         /// Decodes one received or locally looped command. The sender is LocalId for local sends
-        /// and for everything a client receives. On the host it is the client's ID, or 1 when that
-        /// client is no longer registered.
+        /// and for everything a client receives. On the host it is the client's ID, or the server's
+        /// id when that client is no longer registered.
         /// </summary>
         private void ProcessCommand(ClientInfo from, byte[] data, int len)
         {
-            int fromId = 1;
+            int fromId = m_defaultServerId;
 
             if (from == null || IsClient())
             {
