@@ -117,7 +117,7 @@ namespace SM_NetworkCore
             // Position and length are reset because the thread's stream is reused between calls.
             Stream.Stream.Position = 0;
             Stream.Stream.SetLength(0);
-            Stream.Writer.Write((Int32)desc.AssembleType);
+            Stream.Writer.Write(desc.AssembleType);
             desc.WriteTo(Stream.Writer);
             len = (int)Stream.Stream.Position;
             // Returns a fresh copy sized to the written length, so len always equals the array

@@ -176,7 +176,7 @@ namespace SM_NetworkCore
                 m_totalCreated++;
                 // Warns from the 10th creation onward, since steady growth suggests descs are not
                 // being returned.
-                if(!(m_created < 10))
+                if(m_created >= 10)
                 {
                     Logger.LogWarning("CI", "Already created " + m_created + " objects of type " + m_type + ". Used " + m_used + ", returned " + m_returned);
                 }
@@ -219,8 +219,7 @@ namespace SM_NetworkCore
                     return desc;
                 }
 
-                var typeHandlers = type.GetConstructors();
-                foreach(var ci in typeHandlers)
+                foreach(var ci in type.GetConstructors())
                 {
                     if(ci.GetParameters().Length == 0)
                     {

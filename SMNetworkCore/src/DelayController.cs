@@ -296,8 +296,7 @@ namespace SM_NetworkCore
                     Logger.LogWarning("PlayerDelay with ID " + playerId + " already exist!");
                     return;
                 }
-                var pd = new PlayerDelay(playerId);
-                m_playersDelay.Add(pd);
+                m_playersDelay.Add(new PlayerDelay(playerId));
             }
         }
 

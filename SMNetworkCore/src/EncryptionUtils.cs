@@ -16,13 +16,13 @@ namespace SM_NetworkCore
 			if(addByte && length > 255)
 				throw new System.ArgumentException("Length must be 1 byte <256");
 
-			var sb = new byte[length + (addByte ? 1 : 0)];
-			rng.GetBytes(sb);
+			var bytes = new byte[length + (addByte ? 1 : 0)];
+			rng.GetBytes(bytes);
 
 			if(addByte)
-				sb[0] = (byte)length;
+				bytes[0] = (byte)length;
 
-			return sb;
+			return bytes;
 		}
 	}
 }

@@ -66,7 +66,7 @@ namespace SM_NetworkCore
 			// The bounds can be given in either order, and both ends are included in the search.
 			int first = startPort < endPort ? startPort : endPort;
 			int last = endPort > startPort ? endPort : startPort;
-			IPAddress localAddress = IPAddress.Parse("127.0.0.1");
+			IPAddress localAddress = IPAddress.Loopback;
 
 			int lastPort = first;
 			while(lastPort <= last)

@@ -58,8 +58,6 @@ namespace SM_NetworkCore
 			{
 				Logger.LogWarning("Failed EndSend: " + ex);
 			}
-
-			ar = null; 
 		}
 
 		public static int ReceiveSync(this Socket socket, byte[] buffer)

@@ -103,8 +103,7 @@ namespace SM_NetworkCore
 			using (DdMonitor.Lock(m_bandwidthInTimeline)) {
 				sumBandwidth = (int)(m_bandwidthInTimeline.Sum(pair => pair.Value)/m_bandwidthTime);
 			}
-			string ret = ConvertBytes(sumBandwidth) + " / sec";
-			return ret;
+			return ConvertBytes(sumBandwidth) + " / sec";
 		}
 		
 		public string GetBandwidthOutInfo(){
@@ -112,8 +111,7 @@ namespace SM_NetworkCore
 			using (DdMonitor.Lock(m_bandwidthOutTimeline)) {
 				sumBandwidth = (int)(m_bandwidthOutTimeline.Sum(pair => pair.Value)/m_bandwidthTime);
 			}
-			string ret = ConvertBytes(sumBandwidth) + " / sec";
-			return ret;
+			return ConvertBytes(sumBandwidth) + " / sec";
 		}
 		
 		public CmdTraffic GetTraffic(Type cmdType)
