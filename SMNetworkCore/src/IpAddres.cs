@@ -12,9 +12,9 @@ namespace SM_NetworkCore
 	/// </summary>
 	public struct IpAddres : IBinaryData
 	{
-		private String m_sip;
+		private String m_ipString;
 
-		private byte[] m_bip;
+		private byte[] m_ipBytes;
 
 		public static readonly IpAddres Zero = Parse("0.0.0.0");
 		public static readonly IpAddres Localhost = Parse("127.0.0.1");
@@ -37,7 +37,7 @@ namespace SM_NetworkCore
 
 			for(int i = 0; i < 4; i++)
 			{
-				if(!byte.TryParse(s[i], out result.m_bip[i]))
+				if(!byte.TryParse(s[i], out result.m_ipBytes[i]))
 				{
 					return false;
 				}
@@ -57,7 +57,7 @@ namespace SM_NetworkCore
 			var s = ipAddres.Split('.');
 			for(int i = 0; i < 4; i++)
 			{
-				result.m_bip[i] = byte.Parse(s[i]);
+				result.m_ipBytes[i] = byte.Parse(s[i]);
 			}
 			result.Format();
 			return result;
@@ -75,47 +75,47 @@ namespace SM_NetworkCore
 
 		void Init()
 		{
-			m_sip = "0.0.0.0";
-			m_bip = new byte[4];
+			m_ipString = "0.0.0.0";
+			m_ipBytes = new byte[4];
 		}
 
 		public override string ToString()
 		{
-			if(m_bip == null)
+			if(m_ipBytes == null)
 				Init();
 
-			return m_sip;
+			return m_ipString;
 		}
 
 		public override bool Equals(object obj)
 		{
-			if(m_sip == null)
+			if(m_ipString == null)
 				Init();
 
 			// Compares the dotted string to obj, or to obj's dotted string when obj is another
 			// IpAddres, so it is true for a matching string or address.
-			return m_sip.Equals(obj is IpAddres ? obj.ToString() : obj);
+			return m_ipString.Equals(obj is IpAddres ? obj.ToString() : obj);
 		}
 
 		public override int GetHashCode()
 		{
-			if(m_sip == null)
+			if(m_ipString == null)
 				Init();
 
-			return m_sip.GetHashCode();
+			return m_ipString.GetHashCode();
 		}
 
 		void Format()
 		{
-			m_sip = String.Format("{0}.{1}.{2}.{3}", m_bip[0], m_bip[1], m_bip[2], m_bip[3]);
+			m_ipString = String.Format("{0}.{1}.{2}.{3}", m_ipBytes[0], m_ipBytes[1], m_ipBytes[2], m_ipBytes[3]);
 		}
 
 		internal byte[] GetBytes()
 		{
-			if(m_bip == null)
+			if(m_ipBytes == null)
 				Init();
 
-			return m_bip;
+			return m_ipBytes;
 		}
 
 		internal void SetBytes(byte[] bytes)
@@ -126,7 +126,7 @@ namespace SM_NetworkCore
 			}
 			else
 			{
-				if(m_bip == null)
+				if(m_ipBytes == null)
 				{
 					Init();
 				}
@@ -136,7 +136,7 @@ namespace SM_NetworkCore
 				}
 				// Keeps a reference to the caller's array, so later writes to that array also
 				// change the bytes the address holds.
-				m_bip = bytes;
+				m_ipBytes = bytes;
 				Format();
 			}
 		}
@@ -161,7 +161,7 @@ namespace SM_NetworkCore
 
 		public StringBuilder ToString(StringBuilder sb)
 		{
-			sb.Append("ip = ").AppendLine(m_sip);
+			sb.Append("ip = ").AppendLine(m_ipString);
 			return sb;
 		}
 	}
