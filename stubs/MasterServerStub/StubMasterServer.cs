@@ -125,7 +125,7 @@ namespace MasterServerStub
 			else
 			{
 				// A host that does not name its address is reachable where its connection came from.
-				if(host.IpAddres.ToString() == IpAddres.Zero.ToString())
+				if(host.IpAddres.Equals(IpAddres.Zero))
 				{
 					host.IpAddres = IpAddres.Parse(client.RemoteIpAddres());
 				}
@@ -142,11 +142,11 @@ namespace MasterServerStub
 		/// </summary>
 		private void FindGameByPing(ClientInfo client, CmdFindGameByPingDesc desc)
 		{
-			var known = new HashSet<string>(HostsOf(desc.GameType).Select(c => c.IpAddres.ToString()));
+			var known = new HashSet<IpAddres>(HostsOf(desc.GameType).Select(c => c.IpAddres));
 			var found = new List<KeyValuePair<IpAddres, int>>();
 			for(int i = 0; i < desc.Hosts.Count && i < desc.PingTime.Count; i++)
 			{
-				if(known.Remove(desc.Hosts[i].ToString()))
+				if(known.Remove(desc.Hosts[i]))
 				{
 					found.Add(new KeyValuePair<IpAddres, int>(desc.Hosts[i], desc.PingTime[i]));
 				}
